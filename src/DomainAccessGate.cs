@@ -5,8 +5,6 @@
  * grants the lease. The lock keeps this read-then-write step from interleaving across concurrent
  * runs.
  */
-using JobWatcher.Data;
-using JobWatcher.Data.Models;
 
 namespace JobWatcher;
 
