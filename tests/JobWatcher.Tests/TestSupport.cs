@@ -19,6 +19,31 @@ public sealed class TempHome : IDisposable
 
     public string File(string name) => System.IO.Path.Combine(Dir, name);
 
+    /// <summary>
+    /// Writes config.json with the README's sample search profile, no delay between requests and
+    /// whatever the test changes.
+    /// </summary>
+    public void WriteConfig(Action<WatcherConfig>? change = null)
+    {
+        var config = new WatcherConfig
+        {
+            DelayBetweenRequestsMs = 0,
+            SearchProfile = new SearchProfileConfig
+            {
+                CandidateSummary = "Backend engineer with C#, .NET, PostgreSQL and Azure experience.",
+                TargetRoles = ["software engineer", "backend engineer", "backend developer", ".NET developer"],
+                PreferredTerms = ["C#", ".NET", "PostgreSQL", "Azure"],
+                NegativeTitleTerms = ["intern", "manager", "sales"],
+                PreferredLocations = ["Seattle"],
+                IncompatibleRemoteTerms = ["EU only", "Europe only"]
+            }
+        };
+        change?.Invoke(config);
+        WatcherConfig.HomeDirOverride = Dir;
+        try { config.Save(); }
+        finally { WatcherConfig.HomeDirOverride = null; }
+    }
+
     /// <summary>One CLI call against this home; returns the exit code and what each writer got.</summary>
     public async Task<(int Code, string Out, string Err)> RunAsync(params string[] args)
     {
