@@ -211,7 +211,7 @@ public static class AggregatorFetchers
     /// Strips markup and falls back to Unknown company when nothing is left. Longer names are cut
     /// to 60 characters, and a trailing space left by the cut is trimmed.
     /// </summary>
-    private static string Company(string name) { string value = Plain(name); return value.Length == 0 ? "Unknown company" : value.Length <= 60 ? value : value[..60].TrimEnd(); }
+    internal static string Company(string name) { string value = Plain(name); return value.Length == 0 ? "Unknown company" : value.Length <= 60 ? value : value[..60].TrimEnd(); }
     /// <summary>
     /// Decodes entities, replaces each tag with a space and collapses whitespace runs, so
     /// "&lt;b&gt;Acme&lt;/b&gt;&amp;amp;Co" becomes "Acme &amp;Co".
@@ -221,6 +221,6 @@ public static class AggregatorFetchers
     /// Returns an empty string when the property is missing or is not a JSON string, which is why
     /// ids and timestamps are read separately.
     /// </summary>
-    private static string Str(JsonElement element, string name) => element.TryGetProperty(name, out JsonElement value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? "" : "";
+    internal static string Str(JsonElement element, string name) => element.TryGetProperty(name, out JsonElement value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? "" : "";
     private static Regex LocationSegment() => LocationRegex;
 }

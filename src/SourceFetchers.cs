@@ -18,6 +18,8 @@ public static class SourceFetchers
             "himalayas" => await AggregatorFetchers.FetchHimalayasAsync(source, http),
             "remotive" => await AggregatorFetchers.FetchRemotiveAsync(source, http),
             "hnhiring" => await AggregatorFetchers.FetchHackerNewsHiringAsync(http),
+            // Without a context (probe) a fresh one applies: nothing detailed yet, the default budget.
+            "ycjobs" => await YcJobsFetcher.FetchAsync(http, profile, context ?? new SourceFetchContext()),
             _ => throw new NotSupportedException($"Source type '{source.Type}' has no adapter.")
         };
     }

@@ -71,18 +71,17 @@ public sealed class EndToEndTests
     public async Task ProbeCountsEverySourceAndFailsOnAnUnknownType()
     {
         using var home = new TempHome();
-        home.WriteConfig(c => c.Sources.Add(new SourceConfig { Name = "Y Combinator Remote Software Jobs", Type = "ycjobs", Enabled = false }));
+        home.WriteConfig();
         var probe = await home.RunAsync("probe");
         Assert.Equal(0, probe.Code);
         Assert.Contains("[OK]   Himalayas Remote Jobs (himalayas/): 4 postings", probe.Out);
         Assert.Contains("[OK]   Remotive Software Jobs (remotive/): 3 postings", probe.Out);
         Assert.Contains("[OK]   Hacker News Who Is Hiring (hnhiring/): 2 postings", probe.Out);
+        Assert.Contains("[OK]   Y Combinator Remote Software Jobs (ycjobs/): 3 postings", probe.Out);
         Assert.Contains("All sources OK.", probe.Out);
 
         using var other = new TempHome();
-        other.WriteConfig(c => c.Sources.AddRange(
-            new SourceConfig { Name = "Y Combinator Remote Software Jobs", Type = "ycjobs", Enabled = false },
-            new SourceConfig { Name = "Mystery board", Type = "mystery", Token = "acme" }));
+        other.WriteConfig(c => c.Sources.Add(new SourceConfig { Name = "Mystery board", Type = "mystery", Token = "acme" }));
         var failed = await other.RunAsync("probe", "--json");
         Assert.Equal(2, failed.Code);
         var sources = JsonDocument.Parse(failed.Out).RootElement.GetProperty("sources").EnumerateArray().ToList();
