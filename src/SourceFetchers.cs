@@ -19,6 +19,16 @@ public static class SourceFetchers
             "remotive" => await AggregatorFetchers.FetchRemotiveAsync(source, http),
             "hnhiring" => await AggregatorFetchers.FetchHackerNewsHiringAsync(http),
             // Without a context (probe) a fresh one applies: nothing detailed yet, the default budget.
+            "greenhouse" => await BoardFetchers.FetchGreenhouseAsync(source, http),
+            "lever" => await BoardFetchers.FetchLeverAsync(source, http),
+            "ashby" => await BoardFetchers.FetchAshbyAsync(source, http),
+            "workable" => await BoardFetchers.FetchWorkableAsync(source, http),
+            "smartrecruiters" => await BoardFetchers.FetchSmartRecruitersAsync(source, http),
+            "workday" => await BoardFetchers.FetchWorkdayAsync(source, http),
+            "breezy" => await BoardFetchers.FetchBreezyAsync(source, http),
+            "recruitee" => await BoardFetchers.FetchRecruiteeAsync(source, http),
+            "icims" => await BoardFetchers.FetchIcimsAsync(source, http),
+            "directemployers" => await BoardFetchers.FetchDirectEmployersAsync(source, http),
             "ycjobs" => await YcJobsFetcher.FetchAsync(http, profile, context ?? new SourceFetchContext()),
             _ => throw new NotSupportedException($"Source type '{source.Type}' has no adapter.")
         };
