@@ -18,7 +18,6 @@ public static class SourceFetchers
             "himalayas" => await AggregatorFetchers.FetchHimalayasAsync(source, http),
             "remotive" => await AggregatorFetchers.FetchRemotiveAsync(source, http),
             "hnhiring" => await AggregatorFetchers.FetchHackerNewsHiringAsync(http),
-            // Without a context (probe) a fresh one applies: nothing detailed yet, the default budget.
             "greenhouse" => await BoardFetchers.FetchGreenhouseAsync(source, http),
             "lever" => await BoardFetchers.FetchLeverAsync(source, http),
             "ashby" => await BoardFetchers.FetchAshbyAsync(source, http),
@@ -29,6 +28,7 @@ public static class SourceFetchers
             "recruitee" => await BoardFetchers.FetchRecruiteeAsync(source, http),
             "icims" => await BoardFetchers.FetchIcimsAsync(source, http),
             "directemployers" => await BoardFetchers.FetchDirectEmployersAsync(source, http),
+            // Without a context (probe) a fresh one applies: nothing detailed yet, the default budget.
             "ycjobs" => await YcJobsFetcher.FetchAsync(http, profile, context ?? new SourceFetchContext()),
             _ => throw new NotSupportedException($"Source type '{source.Type}' has no adapter.")
         };

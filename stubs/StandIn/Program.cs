@@ -76,8 +76,12 @@ async Task ServeProxyAsync(Stream stream)
             await ServeFileAsync(tls, host, inner.Target);
         return;
     }
-    var url = new Uri(request.Target);
-    await ServeFileAsync(stream, url.Host, url.PathAndQuery);
+    // A proxy-form request names the whole URL; the connection serves such requests until it closes.
+    for (; request is not null; request = await HttpMessage.ReadAsync(stream))
+    {
+        var url = new Uri(request.Target);
+        await ServeFileAsync(stream, url.Host, url.PathAndQuery);
+    }
 }
 
 async Task ServeFileAsync(Stream stream, string host, string target)
