@@ -216,7 +216,7 @@ public static class AggregatorFetchers
     /// Decodes entities, replaces each tag with a space and collapses whitespace runs, so
     /// "&lt;b&gt;Acme&lt;/b&gt;&amp;amp;Co" becomes "Acme &amp;Co".
     /// </summary>
-    private static string Plain(string html) => Regex.Replace(Regex.Replace(WebUtility.HtmlDecode(html), "<[^>]+>", " "), @"\s+", " ").Trim();
+    internal static string Plain(string html) => Regex.Replace(Regex.Replace(WebUtility.HtmlDecode(html), "<[^>]+>", " "), @"\s+", " ").Trim();
     /// <summary>
     /// Returns an empty string when the property is missing or is not a JSON string, which is why
     /// ids and timestamps are read separately.

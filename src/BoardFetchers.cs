@@ -6,8 +6,8 @@
  * Parse method, so the parsers work without the network. Every posting carries the source's name,
  * the provider's job id, title, location, the public job page and, when the board gives them, the
  * posted time and the description with its HTML entities decoded. Entries without an id or a title
- * are skipped. JSON fields are read with AggregatorFetchers.Str and the Id and Date helpers at the
- * end.
+ * are skipped. JSON fields and link text are read with AggregatorFetchers.Str and Plain and the Id
+ * and Date helpers at the end.
  */
 using System.Globalization;
 using System.Net;
@@ -154,8 +154,7 @@ public static partial class BoardFetchers
         foreach (Match match in IcimsJobLinkRegex().Matches(html))
         {
             if (!match.Groups["host"].Value.Equals(source.Host, StringComparison.OrdinalIgnoreCase) || !seen.Add(match.Groups["id"].Value)) continue;
-            string title = Regex.Replace(WebUtility.HtmlDecode(Regex.Replace(match.Groups["label"].Value, "<[^>]+>", " ")), @"\s+", " ").Trim();
-            if (Posting(source, match.Groups["id"].Value, title, "", WebUtility.HtmlDecode(match.Groups["url"].Value), null, "") is { } posting)
+            if (Posting(source, match.Groups["id"].Value, AggregatorFetchers.Plain(match.Groups["label"].Value), "", WebUtility.HtmlDecode(match.Groups["url"].Value), null, "") is { } posting)
                 results.Add(posting);
         }
         return results;
