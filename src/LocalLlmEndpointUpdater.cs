@@ -6,6 +6,7 @@
  */
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 
@@ -18,11 +19,13 @@ public static class LocalLlmEndpointUpdater
 {
     public static async Task<string> UpdateAsync(string ipAddress)
     {
-        if (!IPAddress.TryParse(ipAddress, out _))
+        if (!IPAddress.TryParse(ipAddress, out var address))
             throw new ArgumentException(
                 $"'{ipAddress}' is not a valid IP address.", nameof(ipAddress));
 
-        var baseUrl = $"http://{ipAddress}:11434";
+        // An IPv6 address goes in brackets, as a URL host requires.
+        var baseUrl = address.AddressFamily == AddressFamily.InterNetworkV6
+            ? $"http://[{address}]:11434" : $"http://{ipAddress}:11434";
         var modelNames = new List<string>();
         try
         {

@@ -135,6 +135,11 @@ public sealed class EndToEndTests
             var bad = await home.RunAsync("set-llm-host", "not-an-ip");
             Assert.Equal(1, bad.Code);
             Assert.Contains("'not-an-ip' is not a valid IP address.", bad.Err);
+
+            // An IPv6 address goes into the URLs in brackets.
+            var v6 = await home.RunAsync("set-llm-host", "::1");
+            Assert.Equal(0, v6.Code);
+            Assert.Contains("1 LlmHelper endpoint row(s) that used http://127.0.0.1:11434 to http://[::1]:11434;", v6.Out);
         }
         finally
         {
