@@ -7,6 +7,7 @@
  * per-feed suffix. All of them rely on the small Str, Plain, Company and RemoteLocation helpers at
  * the end.
  */
+using System.Globalization;
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -30,7 +31,7 @@ public static class AggregatorFetchers
     /// names. The inline (?i) makes the whole pattern ignore case. The one-second timeout makes a
     /// pathological input throw RegexMatchTimeoutException instead of hanging.
     /// </summary>
-    private static readonly Regex LocationRegex = new(@"(?i)\bremote\b|on-?site|hybrid|\b(?:usa?|united states|u\.s\.)\b|,\s*[A-Z]{2}\b|\b(?:NYC|SF|Bay Area)\b", RegexOptions.Compiled, TimeSpan.FromSeconds(1));
+    private static readonly Regex LocationRegex = new(@"(?i)\bremote\b|on-?site|hybrid|\b(?:usa?\b|united states\b|u\.s\.)|,\s*[A-Z]{2}\b|\b(?:NYC|SF|Bay Area)\b", RegexOptions.Compiled, TimeSpan.FromSeconds(1));
 
     public static async Task<List<JobPosting>> FetchHimalayasAsync(SourceConfig source, PoliteHttpClient http)
     {
@@ -121,7 +122,7 @@ public static class AggregatorFetchers
                 Title = title,
                 Location = RemoteLocation(requiredLocation.Length == 0 ? [] : [requiredLocation]),
                 Url = Str(job, "url"),
-                PostedUtc = DateTimeOffset.TryParse(Str(job, "publication_date"), out DateTimeOffset posted) ? posted.UtcDateTime : null,
+                PostedUtc = DateTimeOffset.TryParse(Str(job, "publication_date"), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTimeOffset posted) ? posted.UtcDateTime : null,
                 Content = WebUtility.HtmlDecode(Str(job, "description"))
             };
             results.Add(posting);

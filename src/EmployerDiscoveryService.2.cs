@@ -58,6 +58,7 @@ public sealed class EmployerDiscoveryService
         try
         {
             await EnrichEmployerAsync(employer, config, http, cancellationToken);
+            employer.ConsecutiveFailures = 0;
             employer.LastError = "";
             employer.NextResearchUtc = null;
         }
@@ -320,13 +321,14 @@ public sealed class EmployerDiscoveryService
             }
             // Before LLM classification, directory scoring may refresh the score and rationale.
             // After it, only a higher directory score does. Math.Max prevents the score from ever
-            // dropping here. Example: a classified employer at 60 with a new score of 55 is
-            // unchanged, while a new score of 80 sets PriorityScore to 80 and Tier to A.
+            // dropping here, and the rationale changes only with the score it explains. Example: a
+            // classified employer at 60 with a new score of 55 is unchanged, while a new score of
+            // 80 sets PriorityScore to 80 and Tier to A.
             if (record.ClassificationModel.Length == 0 || score > record.PriorityScore)
             {
                 record.PriorityScore = Math.Max(record.PriorityScore, score);
                 record.Tier = record.PriorityScore >= 75 ? "A" : record.PriorityScore >= 50 ? "B" : "C";
-                record.Rationale = rationale;
+                if (record.PriorityScore == score) record.Rationale = rationale;
             }
         }
         await db.SaveChangesAsync(cancellationToken);
@@ -528,7 +530,7 @@ Companies:
                 if (!byName.TryGetValue(EmployerRegistry.NormalizeName(name), out var employer)) continue;
                 // A missing or non-integer score keeps the current score. Out-of-range scores are
                 // clamped, so 130 becomes 100 and Tier A.
-                var score = item.TryGetProperty("score", out var s) && s.TryGetInt32(out var parsed) ? Math.Clamp(parsed, 0, 100) : employer.PriorityScore;
+                var score = item.TryGetProperty("score", out var s) && s.ValueKind == JsonValueKind.Number && s.TryGetInt32(out var parsed) ? Math.Clamp(parsed, 0, 100) : employer.PriorityScore;
                 employer.PriorityScore = score;
                 employer.Tier = score >= 75 ? "A" : score >= 50 ? "B" : "C";
                 employer.Rationale = item.TryGetProperty("rationale", out var r) ? r.GetString() ?? employer.Rationale : employer.Rationale;

@@ -91,7 +91,7 @@ public sealed class WatcherDbContext : DbContext
     {
         // SQLite does not create missing folders, so the directory must exist before the first
         // connection opens.
-        Directory.CreateDirectory(Path.GetDirectoryName(_dbPath)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_dbPath))!);
         // On a new file this builds every table and index from the model. On a file that already
         // has tables it changes nothing, which is why the upgrade step follows.
         Database.EnsureCreated();
