@@ -90,8 +90,8 @@ public static partial class EmployerRegistry
             // The first absolute http(s) link in the window is taken as the website, and URLs
             // containing either excluded word are skipped. If no link matches, website stays
             // empty.
-            var website_match = ExternalWebsiteRegex().Match(window);
-            if (website_match.Success) website = WebUtility.HtmlDecode(website_match.Groups["url"].Value).Trim();
+            var websiteMatch = ExternalWebsiteRegex().Match(window);
+            if (websiteMatch.Success) website = WebUtility.HtmlDecode(websiteMatch.Groups["url"].Value).Trim();
             var evidence = CleanHtml(window);
             // Evidence is cut to 900 characters after tags are stripped and whitespace is
             // collapsed.
@@ -140,11 +140,11 @@ public static partial class EmployerRegistry
         foreach (Match match in AnchorTagRegex().Matches(scope))
         {
             var attributes = match.Groups["attributes"].Value;
-            var href_match = HrefAttributeRegex().Match(attributes);
-            var aria_match = AriaLabelAttributeRegex().Match(attributes);
-            if (!href_match.Success || !aria_match.Success) continue;
-            var name = CleanHtml(aria_match.Groups["value"].Value);
-            var url = WebUtility.HtmlDecode(href_match.Groups["value"].Value).Trim();
+            var hrefMatch = HrefAttributeRegex().Match(attributes);
+            var ariaMatch = AriaLabelAttributeRegex().Match(attributes);
+            if (!hrefMatch.Success || !ariaMatch.Success) continue;
+            var name = CleanHtml(ariaMatch.Groups["value"].Value);
+            var url = WebUtility.HtmlDecode(hrefMatch.Groups["value"].Value).Trim();
             // Skips short names, relative or non-http(s) links, and links back to the directory
             // host or to the excluded social and hosting hosts. source.Url must be absolute here
             // too.
@@ -175,29 +175,29 @@ public static partial class EmployerRegistry
         // Entities are decoded first so that encoded characters such as &amp; inside URLs are
         // matched as plain text.
         var text = WebUtility.HtmlDecode(html);
-        var hosted_match = HostedAtsUrlRegex().Match(text);
-        if (hosted_match.Success)
+        var hostedMatch = HostedAtsUrlRegex().Match(text);
+        if (hostedMatch.Success)
         {
-            var host = hosted_match.Groups["host"].Value.ToLowerInvariant();
+            var host = hostedMatch.Groups["host"].Value.ToLowerInvariant();
             // For these providers, the token is the company subdomain, which also forms the start
             // of the host.
-            var token = hosted_match.Groups["token"].Value;
+            var token = hostedMatch.Groups["token"].Value;
             var type = host.EndsWith(".breezy.hr", StringComparison.OrdinalIgnoreCase) ? "breezy"
                 : host.EndsWith(".recruitee.com", StringComparison.OrdinalIgnoreCase) ? "recruitee"
                 : host.EndsWith(".teamtailor.com", StringComparison.OrdinalIgnoreCase) ? "teamtailor"
                 : "pinpoint";
-            return new AtsDescriptor(type, token, host, "", hosted_match.Value);
+            return new AtsDescriptor(type, token, host, "", hostedMatch.Value);
         }
-        var unsupported_hosted_match = UnsupportedHostedAtsUrlRegex().Match(text);
-        if (unsupported_hosted_match.Success)
+        var unsupportedHostedMatch = UnsupportedHostedAtsUrlRegex().Match(text);
+        if (unsupportedHostedMatch.Success)
         {
-            var host = unsupported_hosted_match.Groups["host"].Value.ToLowerInvariant();
+            var host = unsupportedHostedMatch.Groups["host"].Value.ToLowerInvariant();
             var type = host.Contains("applytojob.com", StringComparison.OrdinalIgnoreCase) || host.Contains("jazz.co", StringComparison.OrdinalIgnoreCase) ? "jazzhr" : "successfactors";
-            var token = unsupported_hosted_match.Groups["token"].Value.Trim('/');
+            var token = unsupportedHostedMatch.Groups["token"].Value.Trim('/');
             // When the URL ends right after the host's slash, the captured token is empty, so the
             // first dot-separated label of the host is used as the token instead.
             if (token.Length == 0) token = host.Split('.')[0];
-            return new AtsDescriptor(type, token, host, "", unsupported_hosted_match.Value);
+            return new AtsDescriptor(type, token, host, "", unsupportedHostedMatch.Value);
         }
         var match = AtsUrlRegex().Match(text);
         if (!match.Success) return null;
@@ -222,8 +222,8 @@ public static partial class EmployerRegistry
         // Skips a leading locale segment shaped like "en-US" (five characters with a hyphen at
         // index 2). So "/en-US/External/job/x" gives the site "External", and "/External/job/x"
         // gives the same site.
-        var site_offset = pathParts.Length > 0 && pathParts[0].Length == 5 && pathParts[0][2] == '-' ? 1 : 0;
-        var site = site_offset < pathParts.Length ? pathParts[site_offset] : "";
+        var siteOffset = pathParts.Length > 0 && pathParts[0].Length == 5 && pathParts[0][2] == '-' ? 1 : 0;
+        var site = siteOffset < pathParts.Length ? pathParts[siteOffset] : "";
         // The tenant comes from the first host label and replaces the regex token, which for
         // workday would be the locale or site segment.
         var tenant = workdayUrl.Host.Split('.')[0];

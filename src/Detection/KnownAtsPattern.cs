@@ -11,5 +11,5 @@ internal static partial class KnownAtsPattern
     private static partial Regex RecruitingPlatformUrlRegex();
 
     [GeneratedRegex(@"https?://(?<host>(?:boards(?:-api)?|job-boards)\.greenhouse\.io|jobs\.lever\.co|(?:jobs|api)\.ashbyhq\.com|(?:jobs|careers|api)\.smartrecruiters\.com|[^/\s""']+\.(?:myworkdayjobs\.com|icims\.com|phenompeople\.com|taleo\.net)|jobs\.jobvite\.com)/(?<token>[^/\s""'?#]+)(?:[^\s""']*)", RegexOptions.IgnoreCase)]
-    private static partial Regex JobBoardUrlRegex2();
+    private static partial Regex JobBoardUrlRegex();
 }

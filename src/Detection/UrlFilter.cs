@@ -8,5 +8,5 @@ namespace JobWatcher.Detection;
 internal static partial class UrlFilter
 {
     [GeneratedRegex(@"<a[^>]+href=""(?<url>[^""]+)""[^>]*>(?<label>.*?)</a>", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
-    private static partial Regex AnchorTagRegex2();
+    private static partial Regex AnchorTagRegex();
 }
