@@ -88,7 +88,7 @@ public static class Cli
                     // writer, so with --json it lands on stderr and stdout stays empty.
                     if (rest.Count != 1) throw new UsageException("set-llm-host needs exactly one IP address.");
                     await log.WriteLineAsync(await LocalLlmEndpointUpdater.UpdateAsync(rest[0]));
-                    return 0;
+                    return CliExitCode.Ok;
                 case "paths":
                     ExpectNoOptions(rest);
                     return PathsCommand(json, stdout);
@@ -99,13 +99,13 @@ public static class Cli
                     ExpectNoOptions(rest);
                     VersionJson info = CliEnvironment.VersionInfo();
                     await stdout.WriteLineAsync(json ? CliJson.Serialize(info) : $"jobwatcher {info.Version} ({info.Runtime}; {info.Os})");
-                    return 0;
+                    return CliExitCode.Ok;
                 case "help":
                 case "--help":
                 case "-h":
                 case "/?":
                     await stdout.WriteLineAsync(Usage);
-                    return 0;
+                    return CliExitCode.Ok;
                 default:
                     // Quotes the word as typed, not lowercased.
                     throw new UsageException("Unknown command '" + words[0] + "'.");
@@ -113,11 +113,11 @@ public static class Cli
         }
         catch (UsageException error)
         {
-            return await FailAsync(64, error.Message + Environment.NewLine + Environment.NewLine + Usage, json, stdout, stderr);
+            return await FailAsync(CliExitCode.Usage, error.Message + Environment.NewLine + Environment.NewLine + Usage, json, stdout, stderr);
         }
         catch (Exception error)
         {
-            return await FailAsync(1, error.GetType().Name + ": " + error.Message, json, stdout, stderr);
+            return await FailAsync(CliExitCode.Error, error.GetType().Name + ": " + error.Message, json, stdout, stderr);
         }
         finally
         {
@@ -188,7 +188,7 @@ public static class Cli
         {
             await stdout.WriteLineAsync(CliJson.Serialize(new MatchesJson(CliJson.SchemaVersion, sinceUtc, matches.Count,
                 matches.Select(JobJson.From).ToList())));
-            return 0;
+            return CliExitCode.Ok;
         }
         // The heading wording depends on --all. Each job then prints its score right-aligned in
         // three columns, the first-seen date, the title and any location, with the URL on an
@@ -200,7 +200,7 @@ public static class Cli
             await stdout.WriteLineAsync($"{match.RuleScore,3}  {match.FirstSeenUtc:yyyy-MM-dd}  {match.Title}" +
                 (match.Location.Length > 0 ? " | " + match.Location : "") + Environment.NewLine +
                 "                 " + match.Url);
-        return 0;
+        return CliExitCode.Ok;
     }
 
     /// <summary>
@@ -246,7 +246,7 @@ public static class Cli
         await log.WriteLineAsync(failed == 0 ? "All sources OK." : $"{failed} source(s) failed - fix tokens or set enabled:false.");
         if (json)
             await stdout.WriteLineAsync(CliJson.Serialize(new ProbeJson(CliJson.SchemaVersion, failed, results)));
-        return failed == 0 ? 0 : 2;
+        return failed == 0 ? CliExitCode.Ok : CliExitCode.SourcesFailed;
     }
 
     private static int InitCommand(bool json, TextWriter stdout)
@@ -258,12 +258,12 @@ public static class Cli
         if (json)
         {
             stdout.WriteLine(CliJson.Serialize(CliEnvironment.Paths()));
-            return 0;
+            return CliExitCode.Ok;
         }
         stdout.WriteLine(existed ? "Config already exists: " + WatcherConfig.ConfigPath : "Wrote default config: " + WatcherConfig.ConfigPath);
         stdout.WriteLine("Fill in searchProfile (targetRoles, preferredTerms, ...) and add sources, run 'jobwatcher probe'");
         stdout.WriteLine("to check them, then schedule 'jobwatcher run'. See https://docs.example/jobwatcher-cli/");
-        return 0;
+        return CliExitCode.Ok;
     }
 
     private static async Task<int> DiscoverEmployersCommandAsync(List<string> options, TextWriter log)
@@ -288,7 +288,7 @@ public static class Cli
         await log.WriteLineAsync("Report: " + result.MarkdownReportPath);
         // Returns 2 only when errors occurred and nothing was added; errors alongside at least one
         // addition still return 0.
-        return result.Errors.Count > 0 && result.Added == 0 ? 2 : 0;
+        return result.Errors.Count > 0 && result.Added == 0 ? CliExitCode.SourcesFailed : CliExitCode.Ok;
     }
 
     private static int PathsCommand(bool json, TextWriter stdout)
@@ -297,7 +297,7 @@ public static class Cli
         if (json)
         {
             stdout.WriteLine(CliJson.Serialize(p));
-            return 0;
+            return CliExitCode.Ok;
         }
         stdout.WriteLine($"home        {p.Home}  ({p.HomeSource})");
         stdout.WriteLine("config      " + p.Config);
@@ -305,7 +305,7 @@ public static class Cli
         stdout.WriteLine("reports     " + p.Reports);
         stdout.WriteLine("runs log    " + p.RunsLog);
         stdout.WriteLine("starter     " + p.StarterPack);
-        return 0;
+        return CliExitCode.Ok;
     }
 
     /// <summary>

@@ -43,7 +43,7 @@ public static class CliEnvironment
     /// resolved through <see cref="WatcherConfig"/>.
     /// </summary>
     public static PathsJson Paths() => new(
-        SchemaVersion: 1,
+        SchemaVersion: CliJson.SchemaVersion,
         Home: WatcherConfig.HomeDir,
         HomeSource: HomeSource,
         Config: WatcherConfig.ConfigPath,
@@ -56,7 +56,7 @@ public static class CliEnvironment
     /// Build version + runtime as reported by `jobwatcher version --json`.
     /// </summary>
     public static VersionJson VersionInfo() => new(
-        SchemaVersion: 1,
+        SchemaVersion: CliJson.SchemaVersion,
         Version: CliJson.Version,
         Runtime: RuntimeInformation.FrameworkDescription,
         Os: RuntimeInformation.OSDescription);

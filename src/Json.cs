@@ -50,7 +50,7 @@ public sealed record RunJson(
         // NewMatches is sorted by RuleScore, highest first, and the sort is stable, so scores 3,
         // 7, 3 become 7, 3, 3 with the tied entries in their original order.
         return new RunJson(
-            SchemaVersion: 1,
+            SchemaVersion: CliJson.SchemaVersion,
             StartedUtc: outcome.StartedUtc,
             Skipped: outcome.Skipped,
             ExitCode: outcome.ExitCode,

@@ -33,7 +33,7 @@ public static class WatcherApplication
         if (runLock is null)
         {
             await output.WriteLineAsync("Another JobWatcher cycle is already running; this cycle was skipped.");
-            return new CycleOutcome(0, startedUtc, Skipped: true, Result: null, ReportPath: null);
+            return new CycleOutcome(CliExitCode.Ok, startedUtc, Skipped: true, Result: null, ReportPath: null);
         }
         var config = WatcherConfig.Load();
 
@@ -80,7 +80,7 @@ public static class WatcherApplication
 
         // The code is 2 only when every attempted source failed. For example, ok=0 and failed=3
         // give 2, while ok=0 and failed=0, or ok=1 and failed=5, give 0.
-        var exitCode = result.SourcesOk == 0 && result.SourcesFailed > 0 ? 2 : 0;
+        var exitCode = result.SourcesOk == 0 && result.SourcesFailed > 0 ? CliExitCode.SourcesFailed : CliExitCode.Ok;
         // No new matches means no report file, no model call and no email.
         if (result.NewMatches.Count == 0)
             return new CycleOutcome(exitCode, startedUtc, Skipped: false, Result: result, ReportPath: null);
