@@ -115,7 +115,7 @@ public static class AggregatorFetchers
             string title = Str(job, "title");
             if (externalId.Length == 0 || title.Length == 0) continue;
             string requiredLocation = Str(job, "candidate_required_location");
-            var posting = new JobPosting
+            results.Add(new JobPosting
             {
                 SourceName = Company(Str(job, "company_name")) + RemotiveSuffix,
                 ExternalId = externalId,
@@ -124,8 +124,7 @@ public static class AggregatorFetchers
                 Url = Str(job, "url"),
                 PostedUtc = DateTimeOffset.TryParse(Str(job, "publication_date"), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTimeOffset posted) ? posted.UtcDateTime : null,
                 Content = WebUtility.HtmlDecode(Str(job, "description"))
-            };
-            results.Add(posting);
+            });
         }
         return results;
     }
@@ -180,7 +179,7 @@ public static class AggregatorFetchers
                 SourceName = Company(fields[0]) + HackerNewsSuffix,
                 ExternalId = externalId,
                 Title = firstLine.Length > 200 ? firstLine[..200] : firstLine,
-                Location = string.Join(" | ", fields.Skip(1).Where(s => LocationSegment().IsMatch(s))),
+                Location = string.Join(" | ", fields.Skip(1).Where(s => LocationRegex.IsMatch(s))),
                 Url = "https://news.ycombinator.com/item?id=" + externalId,
                 PostedUtc = DateTimeOffset.TryParse(Str(comment, "created_at"), out DateTimeOffset posted) ? posted.UtcDateTime : null,
                 Content = html
@@ -223,5 +222,4 @@ public static class AggregatorFetchers
     /// ids and timestamps are read separately.
     /// </summary>
     internal static string Str(JsonElement element, string name) => element.TryGetProperty(name, out JsonElement value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? "" : "";
-    private static Regex LocationSegment() => LocationRegex;
 }

@@ -133,8 +133,7 @@ public static partial class EmployerHarvester
         // Postings are materialized first, and each is scanned on its own.
         foreach (var posting in db.SeenPostings.Where(p => p.IsMatch).ToList())
             boards.AddRange(FindBoards(posting.SourceName, posting.Url, posting.Content, posting.RuleScore));
-        var result = Register(db, boards, nowUtc);
-        return result with { Scanned = boards.Count };
+        return Register(db, boards, nowUtc);
     }
 
     /// <summary>Proves boards the registry already attached.</summary>
@@ -155,7 +154,7 @@ public static partial class EmployerHarvester
         foreach (var employer in batch)
         {
             var record = await discovery.ValidateOneAsync(employer.Id, config, db, http, cancellationToken);
-            validated += record.AtsValidated == true ? 1 : 0;
+            validated += record.AtsValidated ? 1 : 0;
             // A board that fails validation logs its LastError in place of a posting count.
             await log.WriteLineAsync(record.AtsValidated
                 ? $"  Harvested board {record.Name} ({record.AtsType}/{record.AtsToken}): validated, {record.CurrentPostingCount} postings"

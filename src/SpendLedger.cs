@@ -23,7 +23,7 @@ namespace JobWatcher;
 
         /// <summary>token-proportional estimate for a provider with a known per-million-token price sheet.</summary>
         public static double EstimateTokenCost(int promptTokens, int completionTokens, decimal inputPerMillion, decimal outputPerMillion) =>
-            (double)((decimal)promptTokens / 1_000_000m * inputPerMillion + (decimal)completionTokens / 1_000_000m * outputPerMillion);
+            (double)(promptTokens / 1_000_000m * inputPerMillion + completionTokens / 1_000_000m * outputPerMillion);
 
         /// <summary>appends one call. assigns <see cref="ApiCall.CalledUtc"/> when unset.</summary>
         public static ApiCall Record(WatcherDbContext db, ApiCall call)
